@@ -147,4 +147,70 @@ namespace LogisticalApp
         [DllImport("user32.dll")]
         public static extern DISP_CHANGE ChangeDisplaySettingsEx(string lpszDeviceName, ref DEVMODE lpDevMode, IntPtr hwnd, ChangeDisplaySettingsFlags dwflags, IntPtr lParam);
     }
+
+    /// <summary>
+    /// The Win32 DEVMODE structure, ANSI. dmBitsPerPel is read as the low word of its DWORD, and
+    /// the padding after it keeps dmPelsWidth at its Win32 offset.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+    public struct DEVMODE
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string dmDeviceName;
+        public short dmSpecVersion;
+        public short dmDriverVersion;
+        public short dmSize;
+        public short dmDriverExtra;
+        public int dmFields;
+        public int dmPositionX;
+        public int dmPositionY;
+        public int dmDisplayOrientation;
+        public int dmDisplayFixedOutput;
+        public short dmColor;
+        public short dmDuplex;
+        public short dmYResolution;
+        public short dmTTOption;
+        public short dmCollate;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string dmFormName;
+        public short dmLogPixels;
+        public short dmBitsPerPel;
+        public int dmPelsWidth;
+        public int dmPelsHeight;
+        public int dmDisplayFlags;
+        public int dmDisplayFrequency;
+        public int dmICMMethod;
+        public int dmICMIntent;
+        public int dmMediaType;
+        public int dmDitherType;
+        public int dmReserved1;
+        public int dmReserved2;
+        public int dmPanningWidth;
+        public int dmPanningHeight;
+    }
+
+    /// <summary>
+    /// Results of ChangeDisplaySettingsEx, with Win32's values.
+    /// </summary>
+    public enum DISP_CHANGE : int
+    {
+        Successful = User32.DISP_CHANGE_SUCCESSFUL,
+        Restart = User32.DISP_CHANGE_RESTART,
+        Failed = User32.DISP_CHANGE_FAILED,
+        BadMode = -2,
+        NotUpdated = -3,
+        BadFlags = -4,
+        BadParam = -5,
+        BadDualView = -6
+    }
+
+    /// <summary>
+    /// Flags of ChangeDisplaySettingsEx, with Win32's values.
+    /// </summary>
+    [Flags]
+    public enum ChangeDisplaySettingsFlags : uint
+    {
+        CDS_UPDATEREGISTRY = User32.CDS_UPDATEREGISTRY,
+        CDS_TEST = User32.CDS_TEST
+    }
 }
