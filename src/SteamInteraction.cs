@@ -129,8 +129,6 @@ namespace LogisticalApp
             {
                 log.Error(nameof(SteamInteraction), ex);
             }
-
-            Application.Exit();
         }
 
         #region Steamworks Functions
