@@ -285,21 +285,23 @@ namespace LogisticalApp
                         actionKey = leaderboardReturned;
                     }
                     Queue<Action> queue = steamActionQueue[actionKey];
+                    Action action = null;
                     if (queue.Count > 0)
                     {
                         //Run the function
-                        Action action = queue.Dequeue();
-                        // The action may set waiting and start another request. Only one action is
-                        // taken per call, and the next one runs from the completion callback of
-                        // that request.
-                        action();
+                        action = queue.Dequeue();
                     }
                     // The key is removed once its queue is empty, so a later request with the same
-                    // key makes a new queue.
+                    // key makes a new queue. This comes before the action runs: an action that ends
+                    // at once calls RequestNextAPI itself, which then moves on to the next key.
                     if (queue.Count.Equals(0))
                     {
                         steamActionQueue.Remove(actionKey);
                     }
+                    // The action may set waiting and start another request. Only one action is
+                    // taken per call, and the next one runs from the completion callback of
+                    // that request.
+                    action?.Invoke();
                 }
             }
             catch (Exception ex)
@@ -485,6 +487,12 @@ namespace LogisticalApp
             public bool achieved { get; set; }
         }
 
+        /// <summary>
+        /// The iterator of the entry that the last call to GetMostAchievedAchievementInfo or
+        /// GetNextMostAchievedAchievementInfo returned.
+        /// </summary>
+        private int achievedIterator;
+
         public AchievedInfo GetMostAchievedAchievementInfo()
         {
             try
@@ -502,6 +510,7 @@ namespace LogisticalApp
                     log.Error("Failed to get MostAchieved");
                     return null;
                 }
+                achievedIterator = iterator;
                 AchievedInfo achievedInfo = new AchievedInfo
                 {
                     iterator = iterator,
@@ -521,9 +530,8 @@ namespace LogisticalApp
         {
             try
             {
-                // Always continues from iterator 0, so this returns the entry that follows the
-                // first one.
-                int previous = 0;
+                // Continues from the entry that the previous call returned.
+                int previous = achievedIterator;
                 string name;
                 uint nameBufferSize = 1000;
                 float percent;
@@ -534,6 +542,7 @@ namespace LogisticalApp
                     log.Error("Failed to get next most Achieved");
                     return null;
                 }
+                achievedIterator = iterator;
                 AchievedInfo achievedInfo = new AchievedInfo
                 {
                     iterator = iterator,
@@ -691,9 +700,9 @@ namespace LogisticalApp
         {
             try
             {
-                // Add throws if the name is already cached. The catch then logs it, and
-                // RequestNextAPI is not called.
-                leaderboardList.Add(currentleaderboard, pCallback.m_hSteamLeaderboard);
+                // A name looked up twice (a second lookup queued while the first was in flight) is
+                // stored again, so that RequestNextAPI still runs the actions parked under it.
+                leaderboardList[currentleaderboard] = pCallback.m_hSteamLeaderboard;
 
                 RequestNextAPI(currentleaderboard);
             }
