@@ -59,6 +59,8 @@ namespace LogisticalApp
 
                     if (resourceStream == null)
                     {
+                        // Without Continue or Cancel, CEF would wait for this request forever.
+                        callback.Cancel();
                         return;
                     }
 

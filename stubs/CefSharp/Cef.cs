@@ -81,6 +81,7 @@ namespace CefSharp
     public interface ICallback : IDisposable
     {
         void Continue();
+        void Cancel();
     }
 
     public interface IBrowser
@@ -132,7 +133,7 @@ namespace CefSharp
         public string MimeType { get; set; }
     }
 
-    /// <summary>Signalled by Continue, or by Dispose without Continue, which fails the request.</summary>
+    /// <summary>Signalled by Continue, or by Cancel, which fails the request. Dispose alone leaves the request waiting, as in Chromium.</summary>
     internal class Callback : ICallback
     {
         private readonly ManualResetEventSlim done = new ManualResetEventSlim();
@@ -144,9 +145,13 @@ namespace CefSharp
             done.Set();
         }
 
-        public void Dispose()
+        public void Cancel()
         {
             done.Set();
+        }
+
+        public void Dispose()
+        {
         }
 
         /// <summary>Waits for the handler and tells whether it continued.</summary>

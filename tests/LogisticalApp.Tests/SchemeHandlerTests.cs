@@ -32,9 +32,13 @@ namespace LogisticalApp.Tests
                 Done.Set();
             }
 
-            public void Dispose()
+            public void Cancel()
             {
                 Done.Set();
+            }
+
+            public void Dispose()
+            {
             }
         }
 
@@ -74,7 +78,7 @@ namespace LogisticalApp.Tests
         }
 
         [Fact]
-        public void AMissingPathGivesAnEmptyResponse()
+        public void AMissingPathIsCancelled()
         {
             var (continued, _, length, body) = Fetch("applocal://embedded/missing/page.html");
 
