@@ -26,9 +26,9 @@ namespace LogisticalApp
             // layout is passed.
             dm.dmSize = (short)Marshal.SizeOf(dm);
 
-            // Starts from the active mode of the current display device, so only width and height
-            // change and depth, frequency and the other fields are kept.
-            User32.EnumDisplaySettings(null, User32.ENUM_CURRENT_SETTINGS, ref dm);
+            // Starts from the active mode of the given screen, so only width and height change and
+            // depth, frequency and the other fields are kept.
+            User32.EnumDisplaySettings(screen.DeviceName, User32.ENUM_CURRENT_SETTINGS, ref dm);
 
             dm.dmPelsWidth = dmPelsWidth;
             dm.dmPelsHeight = dmPelsHeight;
@@ -78,8 +78,8 @@ namespace LogisticalApp
         {
             DEVMODE dm = new DEVMODE();
             dm.dmSize = (short)Marshal.SizeOf(dm);
-            // Reads the active mode of the current display device.
-            User32.EnumDisplaySettings(null, User32.ENUM_CURRENT_SETTINGS, ref dm);
+            // Reads the active mode of the given screen.
+            User32.EnumDisplaySettings(screen.DeviceName, User32.ENUM_CURRENT_SETTINGS, ref dm);
             return dm;
         }
 
@@ -91,6 +91,7 @@ namespace LogisticalApp
         public List<ResolutionsDimensions> ListResolutions(Screen screen)
         {
             DEVMODE dm = new DEVMODE();
+            dm.dmSize = (short)Marshal.SizeOf(dm);
 
             // Mode numbers start at 0 and rise until EnumDisplaySettings returns false, which ends
             // the list; if the first call fails the list is empty.

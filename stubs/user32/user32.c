@@ -41,7 +41,8 @@ int EnumDisplaySettings(const char *device, unsigned int mode, DEVMODEA *dm)
 {
     unsigned int i = mode == ENUM_CURRENT_SETTINGS ? current : mode;
     (void)device;
-    if (i >= mode_count)
+    /* As in Windows, the caller must set dmSize to say which DEVMODE layout it passes. */
+    if (i >= mode_count || dm->dmSize != sizeof *dm)
         return 0;
     strncpy(dm->dmDeviceName, "DISPLAY1", sizeof dm->dmDeviceName);
     dm->dmFields = DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFREQUENCY;
