@@ -428,7 +428,12 @@ namespace LogisticalApp
                 }
                 // waiting is cleared in OnUserStatsReceived, which runs when Steam answers.
                 waiting = true;
-                return SteamUserStats.RequestCurrentStats();
+                if (SteamUserStats.RequestCurrentStats())
+                {
+                    return true;
+                }
+                // A refused request (user not logged on) gets no callback, so the queue moves on here.
+                RequestNextAPI();
             }
             catch (Exception ex)
             {
@@ -894,9 +899,13 @@ namespace LogisticalApp
             {
                 if (waiting)
                 {
-                    // Saves and reads share the key "filesave", so only one parked file request of
-                    // either kind can be held at a time.
+                    // Saves and reads share the key "filesave"; saves parked under it run in order.
                     Action action = () => { iSendFileAsync(filename, fileContents, encrypt); };
+                    if (steamActionQueue.ContainsKey("filesave"))
+                    {
+                        steamActionQueue["filesave"].Enqueue(action);
+                        return true;
+                    }
                     Queue<Action> queue = new Queue<Action>();
                     queue.Enqueue(action);
                     steamActionQueue.Add("filesave", queue);
@@ -917,7 +926,8 @@ namespace LogisticalApp
                 m_OnFileWriteComplete.Set(handle);
                 return true;
             }
-            catch { return false; }
+            // A failure after waiting was set gets no callback, so the queue moves on here.
+            catch { RequestNextAPI(); return false; }
         }
 
 
@@ -944,7 +954,7 @@ namespace LogisticalApp
                 }
                 else
                 {
-                    return Encoding.ASCII.GetString(FileContents);
+                    return Encoding.UTF8.GetString(FileContents);
                 }
             }
             catch { return ""; }

@@ -165,10 +165,10 @@ namespace LogisticalApp.Tests
             var secret = Guid.NewGuid() + ".sav";
             Window.Use(window =>
             {
-                Assert.True(window.Steam.SendFile(plain, "{\"level\": 3}", false));
+                Assert.True(window.Steam.SendFile(plain, "{\"level\": 3, \"name\": \"Zoë\"}", false));
                 Assert.True(window.Steam.SendFile(secret, "{\"level\": 4, \"name\": \"Zoë\"}", true));
 
-                Assert.Equal("{\"level\": 3}", window.Steam.GetFile(plain, false));
+                Assert.Equal("{\"level\": 3, \"name\": \"Zoë\"}", window.Steam.GetFile(plain, false));
                 Assert.DoesNotContain("level", window.Steam.GetFile(secret, false));
                 Assert.Equal("{\"level\": 4, \"name\": \"Zoë\"}", window.Steam.GetFile(secret, true));
                 Assert.True(window.Steam.FileExists(plain));
@@ -186,16 +186,25 @@ namespace LogisticalApp.Tests
         public void FilesAreWrittenAndReadAsynchronously()
         {
             var name = Guid.NewGuid() + ".sav";
+            var second = Guid.NewGuid() + ".sav";
             Window.Use(window =>
             {
                 Assert.True(window.Steam.SendFileAsync(name, "saved \"game\"\n", true));
-                window.Until("FileWrite(1);");
+                // Both parked while the first save is in flight.
+                Assert.True(window.Steam.SendFileAsync(second, "one", true));
+                Assert.True(window.Steam.SendFileAsync(second, "two", true));
+                Ui.Until(() => Count(window.Console, "FileWrite(1);") == 3);
+                Assert.Equal("two", window.Steam.GetFile(second, true));
+
+                // A save that fails after it started does not hold up the read.
+                Assert.False(window.Steam.SendFileAsync(second, null, false));
                 Assert.True(window.Steam.GetFileAsync(name));
                 window.Until("FileRead(fileread);");
                 Assert.Contains("var fileread = \"saved \\\"game\\\"\\n\"; FileRead(fileread);", window.Console);
 
                 Assert.False(window.Steam.GetFileAsync("missing-" + name));
                 window.Steam.FileDelete(name);
+                window.Steam.FileDelete(second);
             });
         }
     }
