@@ -22,7 +22,7 @@ namespace LogisticalApp
         private static CGameID m_GameID;
         public static bool userStatsReturned = false;
 
-        private System.Text.UTF8Encoding _encoder;
+        private UTF8Encoding _encoder;
 
         #region Leaderboards
 
@@ -35,7 +35,7 @@ namespace LogisticalApp
 
         private static CallResult<LeaderboardFindResult_t> m_findResult;
         private static CallResult<LeaderboardScoreUploaded_t> m_uploadResult;
-        private static CallResult<LeaderboardScoresDownloaded_t> m_lbdowloadResult;
+        private static CallResult<LeaderboardScoresDownloaded_t> m_downloadResult;
 
         private static SteamLeaderboardEntries_t steamLeaderboardEntries;
         private static int steamLeaderboardEntryCount;
@@ -121,7 +121,7 @@ namespace LogisticalApp
                 m_OnFileReadComplete = CallResult<RemoteStorageFileReadAsyncComplete_t>.Create(OnFileReadComplete);
                 m_OnFileWriteComplete = CallResult<RemoteStorageFileWriteAsyncComplete_t>.Create(OnFileWriteComplete);
 
-                m_lbdowloadResult = CallResult<LeaderboardScoresDownloaded_t>.Create(OnLeaderboardDownloadResult);
+                m_downloadResult = CallResult<LeaderboardScoresDownloaded_t>.Create(OnLeaderboardDownloadResult);
                 m_findResult = CallResult<LeaderboardFindResult_t>.Create(OnLeaderboardFindResult);
                 m_uploadResult = CallResult<LeaderboardScoreUploaded_t>.Create(OnLeaderboardUploadResult);
             }
@@ -294,7 +294,7 @@ namespace LogisticalApp
                     // The key is removed once its queue is empty, so a later request with the same
                     // key makes a new queue. This comes before the action runs: an action that ends
                     // at once calls RequestNextAPI itself, which then moves on to the next key.
-                    if (queue.Count.Equals(0))
+                    if (queue.Count == 0)
                     {
                         steamActionQueue.Remove(actionKey);
                     }
@@ -750,8 +750,8 @@ namespace LogisticalApp
                 // KeepBest keeps the higher of the stored and new score. ForceUpdate always
                 // replaces it.
                 ELeaderboardUploadScoreMethod method = (KeepBestScore ? ELeaderboardUploadScoreMethod.k_ELeaderboardUploadScoreMethodKeepBest : ELeaderboardUploadScoreMethod.k_ELeaderboardUploadScoreMethodForceUpdate);
-                SteamAPICall_t x = SteamUserStats.UploadLeaderboardScore(leaderboardList[Leaderboard], method, Score, null, 0);
-                m_uploadResult.Set(x, OnLeaderboardUploadResult);
+                SteamAPICall_t handle = SteamUserStats.UploadLeaderboardScore(leaderboardList[Leaderboard], method, Score, null, 0);
+                m_uploadResult.Set(handle, OnLeaderboardUploadResult);
                 waiting = true;
                 return true;
             }
@@ -807,7 +807,7 @@ namespace LogisticalApp
                     rangeStart,
                     rangeEnd
                 );
-                m_lbdowloadResult.Set(handle);
+                m_downloadResult.Set(handle);
                 waiting = true;
                 return true;
             }
@@ -884,9 +884,9 @@ namespace LogisticalApp
                 // Encrypted content is base64 text, so it goes out as plain ASCII bytes.
                 fileContents = FileTransform.FileIn(fileContents);
             }
-            var fileContentByes = _encoder.GetBytes(fileContents);
+            var fileContentBytes = _encoder.GetBytes(fileContents);
             // This write is synchronous and skips the request queue and the waiting flag.
-            return SteamRemoteStorage.FileWrite(filename, fileContentByes, fileContentByes.Length);
+            return SteamRemoteStorage.FileWrite(filename, fileContentBytes, fileContentBytes.Length);
         }
 
         public bool SendFileAsync(string filename, string fileContents, bool encrypt)
@@ -918,11 +918,10 @@ namespace LogisticalApp
                     fileContents = FileTransform.FileIn(fileContents);
                 }
 
-                System.Text.UTF8Encoding _encoder = new System.Text.UTF8Encoding();
-                byte[] fileContentByes = _encoder.GetBytes(fileContents);
+                byte[] fileContentBytes = Encoding.UTF8.GetBytes(fileContents);
 
                 // The result comes back through OnFileWriteComplete, which clears waiting.
-                SteamAPICall_t handle = SteamRemoteStorage.FileWriteAsync(filename, fileContentByes, Convert.ToUInt32(fileContentByes.Length));
+                SteamAPICall_t handle = SteamRemoteStorage.FileWriteAsync(filename, fileContentBytes, Convert.ToUInt32(fileContentBytes.Length));
                 m_OnFileWriteComplete.Set(handle);
                 return true;
             }
@@ -942,19 +941,19 @@ namespace LogisticalApp
 
             Int32 fileSize = SteamRemoteStorage.GetFileSize(filename);
 
-            byte[] FileContents = new byte[fileSize];
-            SteamRemoteStorage.FileRead(filename, FileContents, fileSize);
+            byte[] fileContents = new byte[fileSize];
+            SteamRemoteStorage.FileRead(filename, fileContents, fileSize);
             try
             {
                 if (encrypt)
                 {
                     // Encrypted files hold base64 text, which is all ASCII, so ASCII decoding
                     // keeps it intact for FileOut.
-                    return FileTransform.FileOut(Encoding.ASCII.GetString(FileContents));
+                    return FileTransform.FileOut(Encoding.ASCII.GetString(fileContents));
                 }
                 else
                 {
-                    return Encoding.UTF8.GetString(FileContents);
+                    return Encoding.UTF8.GetString(fileContents);
                 }
             }
             catch { return ""; }
@@ -1023,13 +1022,13 @@ namespace LogisticalApp
         public string GetFileList()
         {
             var total = SteamRemoteStorage.GetFileCount();
-            int FileSize;
-            List<string> FileList = new List<string>();
+            int fileSize;
+            List<string> fileList = new List<string>();
             for (int i = 0; i < total; i++)
             {
-                FileList.Add(SteamRemoteStorage.GetFileNameAndSize(i, out FileSize));
+                fileList.Add(SteamRemoteStorage.GetFileNameAndSize(i, out fileSize));
             }
-            return JsonConvert.SerializeObject(FileList);
+            return JsonConvert.SerializeObject(fileList);
         }
 
         private void OnFileWriteComplete(RemoteStorageFileWriteAsyncComplete_t param, bool bIOFailure)
@@ -1037,11 +1036,11 @@ namespace LogisticalApp
             // The page gets 1 on success and -2 when Steam reports a failure.
             if (EResult.k_EResultOK == param.m_eResult && !bIOFailure)
             {
-                Browser.ExecJS($"FileWrite(1);");
+                Browser.ExecJS("FileWrite(1);");
             }
             else
             {
-                Browser.ExecJS($"FileWrite(-2);");
+                Browser.ExecJS("FileWrite(-2);");
             }
             RequestNextAPI();
         }
@@ -1064,12 +1063,12 @@ namespace LogisticalApp
                 {
                     // The page gets -1 when the read completed but the data could not be fetched,
                     // and -2 when the read itself failed.
-                    Browser.ExecJS($"FileRead(-1);");
+                    Browser.ExecJS("FileRead(-1);");
                 }
             }
             else
             {
-                Browser.ExecJS($"FileRead(-2);");
+                Browser.ExecJS("FileRead(-2);");
             }
             RequestNextAPI();
         }
