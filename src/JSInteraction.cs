@@ -137,8 +137,7 @@ namespace LogisticalApp
                     // returned instead of JSON.
                     return "";
                 }
-                var res = JsonConvert.SerializeObject(_resolution.ListResolutions(currentScreen));
-                return res;
+                return JsonConvert.SerializeObject(_resolution.ListResolutions(currentScreen));
             }
             catch (Exception ex)
             {
@@ -172,12 +171,11 @@ namespace LogisticalApp
         /// <returns>bool</returns>
         public bool SetFormDimensions(int width, int height, int top, int left)
         {
-            MethodInvoker action = null;
             try
             {
                 // Invoke runs the update synchronously on the UI thread; an exception thrown there
                 // comes back here and gives false.
-                _form.Invoke(action ?? (action = () =>
+                _form.Invoke(new MethodInvoker(() =>
                 {
                     updateForm(width, height, top, left);
                 }));

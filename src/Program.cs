@@ -25,14 +25,14 @@ namespace LogisticalApp
             {
                 log.Info("Starting Logistical");
                 var appId = GetAppID();
-                SteamInteraction steamInit = new SteamInteraction(appId);
+                SteamInteraction steamInteraction = new SteamInteraction(appId);
 
                 // CEF must be initialized before MainWindow creates any ChromiumWebBrowser.
                 Browser.InitBrowser();
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new MainWindow(steamInit));
+                Application.Run(new MainWindow(steamInteraction));
             }
             catch (Exception ex)
             {

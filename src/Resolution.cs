@@ -18,9 +18,6 @@ namespace LogisticalApp
         /// <returns>bool</returns>
         public bool ChangeResolution(Screen screen, int PelsWidth, int PelsHeight)
         {
-            int dmPelsWidth = PelsWidth;
-            int dmPelsHeight = PelsHeight;
-
             DEVMODE dm = new DEVMODE();
             // dmSize must hold the struct size before the Win32 calls so they know which DEVMODE
             // layout is passed.
@@ -30,8 +27,8 @@ namespace LogisticalApp
             // depth, frequency and the other fields are kept.
             User32.EnumDisplaySettings(screen.DeviceName, User32.ENUM_CURRENT_SETTINGS, ref dm);
 
-            dm.dmPelsWidth = dmPelsWidth;
-            dm.dmPelsHeight = dmPelsHeight;
+            dm.dmPelsWidth = PelsWidth;
+            dm.dmPelsHeight = PelsHeight;
 
             // CDS_TEST checks the mode without applying it; only a Failed result stops here, and
             // any other code goes on to the real change.
