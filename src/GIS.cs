@@ -39,8 +39,6 @@ namespace LogisticalApp
             // the load is refused.
             _conn.EnableExtensions(true);
             _conn.LoadExtension("mod_spatialite.dll");
-
-            return;
         }
 
         public void RunNonQuery(string query)
@@ -106,28 +104,28 @@ namespace LogisticalApp
                     switch (geomtype)
                     {
                         case "POINT":
-                            var Point = JsonConvert.DeserializeObject<Point>(geometry, settings);
-                            geofeatures.Add(new Feature(Point, featureProperties));
+                            var point = JsonConvert.DeserializeObject<Point>(geometry, settings);
+                            geofeatures.Add(new Feature(point, featureProperties));
                             break;
                         case "LINESTRING":
-                            var LineString = JsonConvert.DeserializeObject<LineString>(geometry, settings);
-                            geofeatures.Add(new Feature(LineString, featureProperties));
+                            var lineString = JsonConvert.DeserializeObject<LineString>(geometry, settings);
+                            geofeatures.Add(new Feature(lineString, featureProperties));
                             break;
                         case "POLYGON":
-                            var Polygon = JsonConvert.DeserializeObject<Polygon>(geometry, settings);
-                            geofeatures.Add(new Feature(Polygon, featureProperties));
+                            var polygon = JsonConvert.DeserializeObject<Polygon>(geometry, settings);
+                            geofeatures.Add(new Feature(polygon, featureProperties));
                             break;
                         case "MULTIPOINT":
-                            var MultiPoint = JsonConvert.DeserializeObject<MultiPoint>(geometry, settings);
-                            geofeatures.Add(new Feature(MultiPoint, featureProperties));
+                            var multiPoint = JsonConvert.DeserializeObject<MultiPoint>(geometry, settings);
+                            geofeatures.Add(new Feature(multiPoint, featureProperties));
                             break;
                         case "MULTILINESTRING":
-                            var MultiLineString = JsonConvert.DeserializeObject<MultiLineString>(geometry, settings);
-                            geofeatures.Add(new Feature(MultiLineString, featureProperties));
+                            var multiLineString = JsonConvert.DeserializeObject<MultiLineString>(geometry, settings);
+                            geofeatures.Add(new Feature(multiLineString, featureProperties));
                             break;
                         case "MULTIPOLYGON":
-                            var MultiPolygon = JsonConvert.DeserializeObject<MultiPolygon>(geometry, settings);
-                            geofeatures.Add(new Feature(MultiPolygon, featureProperties));
+                            var multiPolygon = JsonConvert.DeserializeObject<MultiPolygon>(geometry, settings);
+                            geofeatures.Add(new Feature(multiPolygon, featureProperties));
                             break;
                     }
                 }
