@@ -17,7 +17,7 @@ namespace LogisticalApp
             // from embedded resources instead of disk or network.
             settings.RegisterScheme(new CefCustomScheme()
             {
-                SchemeName = "applocal",
+                SchemeName = CefSharpSchemeHandlerFactory.SchemeName,
                 SchemeHandlerFactory = new CefSharpSchemeHandlerFactory()
             });
 
