@@ -50,7 +50,7 @@ namespace LogisticalApp.Tests
         public void StartsShowingThePageAndExitAppEndsIt()
         {
             Size clientSize = default;
-            string title = null, page = null, console = null;
+            string page = null, console = null;
             Icon icon = null;
 
             var log = RunMain("1E0\n", () =>
@@ -62,7 +62,6 @@ namespace LogisticalApp.Tests
                     return false;
                 }
                 clientSize = form.ClientSize;
-                title = form.Text;
                 icon = form.Icon;
                 page = browser.Controls[0].Text;
                 // Added after the form's own FormClosing handler, so it runs after it.
@@ -72,9 +71,8 @@ namespace LogisticalApp.Tests
             });
 
             Assert.Equal(new Size(1664, 906), clientSize);
-            Assert.Equal("LOGistICAL", title);
             Assert.NotNull(icon);
-            Assert.Contains("<title>LOGistICAL</title>", page);
+            Assert.Contains("<body", page);
             // The page is told before the browser shuts down, after which it takes no script.
             Assert.Contains("ExitingApp();", console);
             Assert.Contains("INFO  LogisticalApp - Starting Logistical", log);

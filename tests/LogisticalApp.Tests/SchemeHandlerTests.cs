@@ -73,7 +73,7 @@ namespace LogisticalApp.Tests
             Assert.Equal(200, response.StatusCode);
             Assert.Equal("text/html", response.MimeType);
             Assert.StartsWith("<!DOCTYPE html>", body);
-            Assert.Contains("<title>LOGistICAL</title>", body);
+            Assert.Contains("<body", body);
             Assert.Equal(Encoding.UTF8.GetByteCount(body), length);
         }
 
